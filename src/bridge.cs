@@ -567,8 +567,7 @@ namespace framework_library
             public static SqlConnection Connection(string key)
             {
                 //get connection string from config file
-                string connectionString = System.Configuration.ConfigurationManager.AppSettings[key];
-                if (string.IsNullOrEmpty(connectionString)) connectionString = System.Configuration.ConfigurationManager.ConnectionStrings[key].ConnectionString;
+                string connectionString = ConfigResolver.GetConnectionString(key);
 
                 //begin the connection
                 SqlConnection cnn = new SqlConnection(connectionString);

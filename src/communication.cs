@@ -115,6 +115,7 @@ namespace framework_library
                 try
                 {
                     // Sending the email.
+                    ConfigResolver.ConfigureSmtp(client);
                     client.Send(mailMessage);
                 }
                 catch (Exception ex)

@@ -1,6 +1,6 @@
-using dataTier;
-using CommandMethods = dataTier.CommandMethods;
-using ReturnMethods = dataTier.ReturnMethods;
+using static framework_library.dataTier;
+using CommandMethods = framework_library.dataTier.CommandMethods;
+using ReturnMethods = framework_library.dataTier.ReturnMethods;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -592,7 +592,7 @@ using System.Reflection;
                 try
                 {
                     if (interaction.includeDynamics)
-                        subQueries = dataTier.constructor.GetTables().Tables[0];
+                        subQueries = constructor.GetTables().Tables[0];
 
                     ssql += "SELECT  ";
 
@@ -627,7 +627,7 @@ using System.Reflection;
                 Type _type = interaction.interType;
 
                 PropertyInfo[] _typeProperties = _type.GetProperties();
-                ArrayList tableFields = dataTier.constructor.GetTableFields(objectName, ref command,false);
+                ArrayList tableFields = constructor.GetTableFields(objectName, ref command,false);
 
                 
                 Array.Sort(_typeProperties, new DeclarationOrderComparator());
@@ -685,7 +685,7 @@ using System.Reflection;
                 else
                     objectName = _tblPrefix + interaction.interType.Name.Remove(0, 1);
                 
-                ArrayList tableFields = dataTier.constructor.GetTableFields(objectName, ref command,false);
+                ArrayList tableFields = constructor.GetTableFields(objectName, ref command,false);
 
                 try
                 {
