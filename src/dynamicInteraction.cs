@@ -56,7 +56,7 @@ using System.Reflection;
                             command = CommandMethods.BeginDynamicSQLCommand(key);
                     }
 
-                    using (command.Connection)
+                    using (isTransactional ? null : command.Connection)
                     {
                         switch (interaction.interactionType)
                         {
@@ -310,7 +310,7 @@ using System.Reflection;
                             command = CommandMethods.BeginDynamicSQLCommand(key);
                     }
 
-                    using (command.Connection)
+                    using (isTransactional ? null : command.Connection)
                     {
                         switch (interaction.interactionType)
                         {
