@@ -24,5 +24,11 @@ if (options.TryGetValue("--sql-port", out var sqlPort))
     Console.WriteLine($"SQL Server stand-in on 127.0.0.1,{sqlPort} (SQLite database {db})");
 }
 
+if (options.TryGetValue("--sms-port", out var smsPort))
+{
+    new SmsGateway(int.Parse(smsPort), options.GetValueOrDefault("--sms-user"), options.GetValueOrDefault("--sms-password")).Start();
+    Console.WriteLine($"SMS gateway stand-in on http://127.0.0.1:{smsPort}/ (GET /messages lists what it accepted)");
+}
+
 Console.WriteLine("ready");
 Thread.Sleep(Timeout.Infinite);
