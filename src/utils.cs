@@ -34,7 +34,7 @@ namespace framework_library
                     Type propType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
                     object value = row[prop.Name];
                     if (!propType.IsInstanceOfType(value))
-                        value = propType.IsEnum ? Enum.ToObject(propType, value) : Convert.ChangeType(value, propType);
+                        value = Convert.ChangeType(value, propType);
                     prop.SetValue(item, value, null);
                 }
                 list.Add(item);
