@@ -459,7 +459,7 @@ namespace framework_library
                 if (active.Read())
                 {
                     //set the return value
-                    if (!active.IsDBNull(0)) returnValue = int.Parse(active[0].ToString());
+                    if (!active.IsDBNull(0)) returnValue = Convert.ToInt32(active[0]);
                 }
 
                 //close the data reader

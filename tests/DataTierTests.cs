@@ -37,6 +37,14 @@ public class DataTierTests
         Assert.Equal(2, dataTier.ReturnMethods.ReturnIntValue(ref command));
         command.CommandText = "SELECT NULL";
         Assert.Equal(0, dataTier.ReturnMethods.ReturnBitValue(ref command));
+        command.CommandText = "CREATE TABLE Flags (active bit NULL)";
+        dataTier.SavingMethods.AddRecord(ref command);
+        command.CommandText = "INSERT INTO Flags (active) VALUES (1), (0)";
+        dataTier.SavingMethods.AddRecord(ref command);
+        command.CommandText = "SELECT active FROM Flags ORDER BY active DESC";
+        Assert.Equal(1, dataTier.ReturnMethods.ReturnBitValue(ref command));
+        command.CommandText = "SELECT active FROM Flags ORDER BY active";
+        Assert.Equal(0, dataTier.ReturnMethods.ReturnBitValue(ref command));
         command.CommandText = "SELECT subject FROM Dispatch WHERE sender = 'data-tier' ORDER BY recId";
         Assert.Equal("a", dataTier.ReturnMethods.ReturnStringValue(ref command));
         Assert.Equal(2, dataTier.ReturnMethods.ReturnDataSet(ref command).Tables[0].Rows.Count);
