@@ -175,8 +175,8 @@ namespace framework_library
                     {
                         xmlString = ReturnXMLString(tempNumberString, sms.Body, gatewayUser, gatewayPassword, gatewayReplyEmail, uid, gatewayApplication, gatewayDeliveryReport, gatewayStatusReport, gatewayAllowReply);
 
-                        // Encoding the string into an array of bytes.
-                        byte[] byteArray = Encoding.ASCII.GetBytes("xmldata=" + xmlString);
+                        // Encoding the form into an array of bytes; the url-encoded XML (UTF-8) is plain ASCII.
+                        byte[] byteArray = Encoding.ASCII.GetBytes("xmldata=" + WebUtility.UrlEncode(xmlString));
 
                         // Executing the create request.
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["GatewayAddress"]);
@@ -251,7 +251,7 @@ namespace framework_library
                 xmlString += "<XML>";
                 xmlString += "<SENDBATCH>";
                 xmlString += "<SMSLIST>";
-                xmlString += "<SMS_SEND user='" + user + "' password='" + password + "' to='" + mobile + "' uid='" + uid + "' application='" + application + "' delivery_report='" + deliveryReport + "' allow_reply='" + allowReply + "' status_report='" + statusReport + "' reply='EMAIL:" + replyEmail + "'>" + message;
+                xmlString += "<SMS_SEND user='" + user + "' password='" + password + "' to='" + mobile + "' uid='" + uid + "' application='" + application + "' delivery_report='" + deliveryReport + "' allow_reply='" + allowReply + "' status_report='" + statusReport + "' reply='EMAIL:" + replyEmail + "'>" + System.Security.SecurityElement.Escape(message);
                 xmlString += "</SMS_SEND>";
                 xmlString += "</SMSLIST>";
                 xmlString += "</SENDBATCH>";

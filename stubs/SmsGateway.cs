@@ -1,10 +1,12 @@
 // The SMS gateway's stand-in (not the gateway: it sends no SMS). An HTTP listener on loopback that
-// takes the library's POST (the body "xmldata=" and then the XML of SMS_SEND elements, as
-// communication.cs writes it), checks each SMS_SEND's user and password against those it was started
-// with and that it has a number and a text, and records the messages it accepts. It answers OK, or an
-// error text saying what was wrong. GET /messages lists what it accepted, one "number<TAB>text" a line.
+// takes the library's POST (a form whose field "xmldata" holds the XML of SMS_SEND elements, as
+// communication.cs writes it, decoded as a form is: '+' as a space, %XX as UTF-8), checks each
+// SMS_SEND's user and password against those it was started with and that it has a number and a
+// text, and records the messages it accepts. It answers OK, or an error text saying what was wrong.
+// GET /messages lists what it accepted, one "number<TAB>text" a line.
 using System.Net;
 using System.Text;
+using System.Web;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -54,13 +56,13 @@ sealed class SmsGateway
 
     string Accept(string body)
     {
-        const string prefix = "xmldata=";
-        if (!body.StartsWith(prefix))
-            return "ERROR: the body must be " + prefix + " and then the XML";
+        var data = HttpUtility.ParseQueryString(body)["xmldata"];
+        if (data == null)
+            return "ERROR: the form has no xmldata field";
         XDocument xml;
         try
         {
-            xml = XDocument.Parse(body.Substring(prefix.Length));
+            xml = XDocument.Parse(data);
         }
         catch (XmlException ex)
         {

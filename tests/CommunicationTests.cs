@@ -55,7 +55,9 @@ public class CommunicationTests
     public void SmsReachesTheGatewayWithTheInternationalNumber()
     {
         Assert.True(communication.SendSMSMessage(new oSMS { Number = "082 123 4567", Body = "Your order is ready" }));
+        Assert.True(communication.SendSMSMessage(new oSMS { Number = "0821234567", Body = "Fish & chips <2 for 1>: 50% off + a drink" }));
         Assert.Contains("+27821234567\tYour order is ready", _services.SmsMessages());
+        Assert.Contains("+27821234567\tFish & chips <2 for 1>: 50% off + a drink", _services.SmsMessages());
     }
 
     [Fact]
