@@ -43,7 +43,7 @@ namespace framework_library
                 {
                     if (email.toAddress.Contains(";"))
                     {
-                        Array receipientArray = email.toAddress.Split(char.Parse(";"));
+                        Array receipientArray = email.toAddress.Split(new[] { char.Parse(";") }, StringSplitOptions.RemoveEmptyEntries);
 
                         foreach (string receiver in receipientArray)
                         {
@@ -64,7 +64,7 @@ namespace framework_library
                 {
                     if (email.ccAddress.Contains(";"))
                     {
-                        Array recipientArray = email.ccAddress.Split(char.Parse(";"));
+                        Array recipientArray = email.ccAddress.Split(new[] { char.Parse(";") }, StringSplitOptions.RemoveEmptyEntries);
 
                         foreach (string receiver in recipientArray)
                         {
@@ -85,7 +85,7 @@ namespace framework_library
                 {
                     if (email.bccAddress.Contains(";"))
                     {
-                        Array recipientArray = email.bccAddress.Split(char.Parse(";"));
+                        Array recipientArray = email.bccAddress.Split(new[] { char.Parse(";") }, StringSplitOptions.RemoveEmptyEntries);
 
                         foreach (string receiver in recipientArray)
                         {

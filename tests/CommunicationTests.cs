@@ -24,7 +24,7 @@ public class CommunicationTests
         var email = new oEmail
         {
             Subject = "Monthly report", Body = "<p>Hello <b>there</b></p>", fromAddress = "sender@example.com",
-            toAddress = "first@example.com;second@example.com", ccAddress = "copy@example.com", bccAddress = "hidden@example.com",
+            toAddress = "first@example.com;second@example.com;", ccAddress = "copy@example.com", bccAddress = "hidden@example.com",
         };
         email.Attachments.Add(attachment);
 
