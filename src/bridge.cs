@@ -349,12 +349,12 @@ namespace framework_library
                         if (prop.PropertyType == typeof(byte[]))
                         {
                             byte[] _bytes = (byte[])prop.GetValue(interObject, null);
-                            command.Parameters.Add(new SqlParameter("@" + prop.Name, SqlDbType.Image, _bytes.Length, ParameterDirection.Input, false, 0, 0, null, DataRowVersion.Current, _bytes));
+                            command.Parameters.Add(new SqlParameter("@" + prop.Name, SqlDbType.Image, _bytes?.Length ?? 0, ParameterDirection.Input, false, 0, 0, null, DataRowVersion.Current, (object)_bytes ?? DBNull.Value));
                         }
                         else if (prop.PropertyType == typeof(DateTime))
                             command.Parameters.Add(new SqlParameter("@" + prop.Name, utils.fixDate(prop.GetValue(interObject, null))));
                         else if (prop.PropertyType == typeof(string))
-                            command.Parameters.Add(new SqlParameter("@" + prop.Name, utils.formatSqlString(prop.GetValue(interObject, null).ToString())));
+                            command.Parameters.Add(new SqlParameter("@" + prop.Name, (object)utils.formatSqlString(prop.GetValue(interObject, null)?.ToString()) ?? DBNull.Value));
                         else
                             command.Parameters.Add(new SqlParameter("@" + prop.Name, prop.GetValue(interObject, null)));
                     }

@@ -544,7 +544,9 @@ using System.Reflection;
                     List<SqlParameter> sqlParams = new List<SqlParameter>();
                     foreach (oDynamicParam param in interaction.interStoredProcParams)
                     {//param will only have a param.paramObject
-                        if (param.paramObject.GetType() == typeof(byte[]))
+                        if (param.paramObject == null)
+                            sqlParams.Add(new SqlParameter("@" + param.paramDisplayName, DBNull.Value));
+                        else if (param.paramObject.GetType() == typeof(byte[]))
                         {//we havea file, not a byte string
 
                             sqlParams.Add(new SqlParameter("@" + param.paramDisplayName, SqlDbType.Image, ((byte[])param.paramObject).Length,ParameterDirection.Input,false,0,0,null,DataRowVersion.Current,param.paramObject));
@@ -806,12 +808,12 @@ using System.Reflection;
                             if (p.PropertyType == typeof(byte[]))
                             {
                                 byte[] image = (byte[])p.GetValue(interObject, null);
-                                command.Parameters.Add(new SqlParameter("@" + p.Name,SqlDbType.Image,image.Length,ParameterDirection.Input,false,0,0,null,DataRowVersion.Current,image));
+                                command.Parameters.Add(new SqlParameter("@" + p.Name,SqlDbType.Image,image?.Length ?? 0,ParameterDirection.Input,false,0,0,null,DataRowVersion.Current,(object)image ?? DBNull.Value));
                             }
                             else if(p.PropertyType==typeof(DateTime))
                                 command.Parameters.Add(new SqlParameter("@" + p.Name, utils.fixDate(p.GetValue(interObject, null))));
                             else if (p.PropertyType == typeof(string))
-                                    command.Parameters.Add(new SqlParameter("@" + p.Name, p.GetValue(interObject, null).ToString()));
+                                    command.Parameters.Add(new SqlParameter("@" + p.Name, (object)p.GetValue(interObject, null)?.ToString() ?? DBNull.Value));
                             else
                                 command.Parameters.Add(new SqlParameter("@" + p.Name, p.GetValue(interObject, null)));
                         }

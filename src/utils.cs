@@ -77,11 +77,11 @@ namespace framework_library
         }
 
         /// <summary>
-        /// The text for a string parameter; it goes into a SqlParameter, so it is only trimmed
+        /// The text for a string parameter; it goes into a SqlParameter, so it is only trimmed (null stays null)
         /// </summary>
         public static string formatSqlString(string value)
         {
-            return value.Trim();
+            return value?.Trim();
         }
 
         /// <summary>

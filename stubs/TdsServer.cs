@@ -170,7 +170,9 @@ sealed class TdsServer
             while (!r.AtEnd)
             {
                 var name = r.BVarchar();
-                r.Byte(); // status
+                // status 0x02: the client sent no value (a null Value), asking for a default that sp_executesql has none of
+                if ((r.Byte() & 0x02) != 0 && procedure == "sp_executesql")
+                    throw new InvalidOperationException($"The parameterized query expects the parameter '{name}', which was not supplied.");
                 arguments.Add((name, r.Value()));
             }
 

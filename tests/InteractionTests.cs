@@ -122,6 +122,37 @@ public class InteractionTests
         }
     }
 
+    public class oDocument
+    {
+        public int recId { get; set; }
+        public string name { get; set; }
+        public byte[] content { get; set; }
+    }
+
+    [Fact]
+    public void NullStringsAndByteArraysAreSavedAsNull()
+    {
+        oInteraction Documents(string prefix)
+        {
+            _db.Query("CREATE TABLE " + prefix + "Document (recId int IDENTITY(1,1) NOT NULL PRIMARY KEY, name nvarchar(50) NULL, content image NULL)");
+            var insert = new oInteraction { interactionType = Kind.Insert, interType = typeof(oDocument), identityField = "recId" };
+            insert.interObjects.AddRange(new[] { new oDocument { name = "scan", content = new byte[] { 1, 2, 3 } }, new oDocument() });
+            return insert;
+        }
+        var first = Documents("first_");
+        new dataInteraction("first_").HandleInteraction(ref first);
+        var second = new dynamicInteraction().ProcessInteraction(Documents("second_"), tablePrefix: "second_");
+
+        foreach (var (prefix, insert) in new[] { ("first_", first), ("second_", second) })
+        {
+            Assert.True(insert.interSucess, string.Join("; ", insert.interExceptions));
+            var rows = _db.Query("SELECT name, content FROM " + prefix + "Document ORDER BY recId").Rows;
+            Assert.Equal("scan", rows[0]["name"]);
+            Assert.Equal(new byte[] { 1, 2, 3 }, rows[0]["content"]);
+            Assert.Equal(new object[] { DBNull.Value, DBNull.Value }, rows[1].ItemArray);
+        }
+    }
+
     [Fact]
     public void SavingAListInsertsIdentityZeroAndUpdatesTheRest()
     {
@@ -167,6 +198,17 @@ public class InteractionTests
         dynamicSelect.interStoredProcDynamicSelect = true;
         dynamicSelect.interStoredProcName = "DispatchDynamicSelect";
         Assert.Equal(new[] { "b" }, Subjects(engine.ProcessInteraction(dynamicSelect)));
+
+        // an object's null string goes to the procedure as NULL
+        _db.Query("CREATE PROCEDURE DispatchAdd @sender nvarchar(255), @subject nvarchar(255) AS " +
+                  "INSERT INTO Dispatch (type, status, sender, subject) VALUES (1, 0, @sender, @subject)");
+        var add = Interaction(Kind.Insert, sender);
+        add.interStoredProc = true;
+        add.interStoredProcName = "DispatchAdd";
+        add.interStoredProcParams = new List<PropertyInfo> { typeof(oDispatch).GetProperty("sender"), typeof(oDispatch).GetProperty("subject") }
+            .ToDynamicParamList(new oDispatch { sender = sender, subject = null });
+        Assert.True(engine.ProcessInteraction(add).interSucess, string.Join("; ", add.interExceptions));
+        Assert.Single(_db.Query("SELECT recId FROM Dispatch WHERE sender = 'stored-procedures' AND subject IS NULL").Rows);
     }
 
     [Fact]
