@@ -261,7 +261,7 @@ using System.Reflection;
                 }
                 catch (Exception ex)
                 {
-                    if(isTransactional)
+                    if(isTransactional && command.Transaction != null)
                         command.Transaction.Rollback();
 
                     CommandMethods.CompleteSQLCommand(ref command);
@@ -515,7 +515,7 @@ using System.Reflection;
                 }
                 catch (Exception ex)
                 {
-                    if (isTransactional)
+                    if (isTransactional && command.Transaction != null)
                         command.Transaction.Rollback();
 
                     CommandMethods.CompleteSQLCommand(ref command);

@@ -257,5 +257,16 @@ public class InteractionTests
         Assert.True(viaKey.interSucess && viaString.interSucess, string.Join("; ", viaKey.interExceptions.Concat(viaString.interExceptions)));
         var select = engine.ProcessInteraction(Interaction(Kind.Select, "transaction"), _db.ConnectionString);
         Assert.Equal(new[] { "by key", "by connection string" }, Subjects(select));
+
+        // a failure inside the transaction rolls it back; one that stops it from beginning is reported too
+        var failing = new oInteraction { interactionType = Kind.Update, query = "INSERT INTO Dispatch (type, status, sender) VALUES (1, 0, 'rolled back'); UPDATE NoSuchTable SET x = 1" };
+        engine.ProcessInteraction(failing, "conn", isTransactional: true);
+        var unreachable = engine.ProcessInteraction(Interaction(Kind.Select, "transaction"), "Data Source=127.0.0.1,1;Connect Timeout=2;Pooling=false", isTransactional: true);
+        foreach (var interaction in new[] { failing, unreachable })
+        {
+            Assert.False(interaction.interSucess);
+            Assert.Single(interaction.interExceptions);
+        }
+        Assert.Empty(_db.Query("SELECT recId FROM Dispatch WHERE sender = 'rolled back'").Rows);
     }
 }
