@@ -196,8 +196,8 @@ namespace framework_library
                 query = query.Remove(query.Length - 2, 1);
                 query += ") ";
 
-                //build select current identity
-                query += "SELECT Ident_Current('" + table + "') AS Value ";
+                //build select the identity this insert made
+                query += "SELECT SCOPE_IDENTITY() AS Value ";
 
             }
             catch (Exception ex)
