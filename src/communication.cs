@@ -124,6 +124,12 @@ namespace framework_library
                     exception.HandleException("communication", System.Reflection.MethodBase.GetCurrentMethod().Name, ex, 0, false);
                     success = false;
                 }
+                finally
+                {
+                    // Releasing the attached files and the connection.
+                    mailMessage.Dispose();
+                    client.Dispose();
+                }
             }
             catch (Exception ex)
             {
@@ -189,10 +195,11 @@ namespace framework_library
                         requestStream.Write(byteArray, 0, byteArray.Length);
                         requestStream.Close();
 
-                        HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                        StreamReader readerStr = new StreamReader(response.GetResponseStream());
-                        responseString = readerStr.ReadToEnd();
-                        readerStr.Close();
+                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                        using (StreamReader readerStr = new StreamReader(response.GetResponseStream()))
+                        {
+                            responseString = readerStr.ReadToEnd();
+                        }
 
                         if (responseString.Contains("OK"))
                         {

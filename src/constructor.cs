@@ -35,7 +35,7 @@ namespace framework_library
             }
             finally
             {
-                command.Connection.Close();
+                command.Connection?.Close();
                 command.Dispose();
             }
 

@@ -76,11 +76,13 @@ namespace framework_library
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
 
             // Create the encoder to write to the stream.
-            CryptoStream encStream = new CryptoStream(ms, TripleDes.CreateEncryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
-
-            // send the data through the stream to get encrypted.
-            encStream.Write(plaintextBytes, 0, plaintextBytes.Length);
-            encStream.FlushFinalBlock();
+            using (ICryptoTransform encryptor = TripleDes.CreateEncryptor())
+            using (CryptoStream encStream = new CryptoStream(ms, encryptor, System.Security.Cryptography.CryptoStreamMode.Write))
+            {
+                // send the data through the stream to get encrypted.
+                encStream.Write(plaintextBytes, 0, plaintextBytes.Length);
+                encStream.FlushFinalBlock();
+            }
 
 
 
@@ -102,11 +104,13 @@ namespace framework_library
             MemoryStream ms = new MemoryStream();
 
             // Create the decoder to write to the stream
-            CryptoStream decStream = new CryptoStream(ms, TripleDes.CreateDecryptor(), CryptoStreamMode.Write);
-
-            // Send the data through the stream to get decrypted
-            decStream.Write(encryptedBytes, 0, encryptedBytes.Length);
-            decStream.FlushFinalBlock();
+            using (ICryptoTransform decryptor = TripleDes.CreateDecryptor())
+            using (CryptoStream decStream = new CryptoStream(ms, decryptor, CryptoStreamMode.Write))
+            {
+                // Send the data through the stream to get decrypted
+                decStream.Write(encryptedBytes, 0, encryptedBytes.Length);
+                decStream.FlushFinalBlock();
+            }
 
             // Convert the decrypted stream to a printable string
             return Unzip(ms.ToArray());
