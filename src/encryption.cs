@@ -13,8 +13,8 @@ namespace framework_library
 
         public encryption(string key)
         {
-            TripleDes.Key = TruncateHash(key, (int)Math.Truncate(Convert.ToDouble(TripleDes.KeySize / 8)));
-            TripleDes.IV = TruncateHash("", (int)Math.Truncate(Convert.ToDouble(TripleDes.BlockSize / 8)));
+            TripleDes.Key = TruncateHash(key, TripleDes.KeySize / 8);
+            TripleDes.IV = TruncateHash("", TripleDes.BlockSize / 8);
         }
 
         /// <summary>
@@ -24,13 +24,7 @@ namespace framework_library
         /// <returns></returns>
         public string encryptValue(string textValue)
         {
-            string encryptedValue = string.Empty;
-
-            // Converts value to a string
-            encryptedValue = EncryptData(textValue);
-
-            // Return the encrypted value
-            return encryptedValue;
+            return EncryptData(textValue);
         }
 
         /// <summary>
@@ -40,13 +34,7 @@ namespace framework_library
         /// <returns></returns>
         public string decryptData(string encryptedValue)
         {
-            string returnValue = string.Empty;
-
-            // Converts value to a string
-            returnValue = DecryptData(encryptedValue);
-
-            // Return the decrypted value
-            return returnValue;
+            return DecryptData(encryptedValue);
         }
 
         /// <summary>
@@ -73,11 +61,11 @@ namespace framework_library
             byte[] plaintextBytes = Zip(plaintext);
 
             // Create the stream.
-            System.IO.MemoryStream ms = new System.IO.MemoryStream();
+            MemoryStream ms = new MemoryStream();
 
             // Create the encoder to write to the stream.
             using (ICryptoTransform encryptor = TripleDes.CreateEncryptor())
-            using (CryptoStream encStream = new CryptoStream(ms, encryptor, System.Security.Cryptography.CryptoStreamMode.Write))
+            using (CryptoStream encStream = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
             {
                 // send the data through the stream to get encrypted.
                 encStream.Write(plaintextBytes, 0, plaintextBytes.Length);
@@ -127,7 +115,7 @@ namespace framework_library
             SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
 
             // Hash the key
-            byte[] keyBytes = System.Text.Encoding.Unicode.GetBytes(key);
+            byte[] keyBytes = Encoding.Unicode.GetBytes(key);
             byte[] hash = sha1.ComputeHash(keyBytes);
 
             // Truncate or pad the hash
