@@ -128,7 +128,7 @@ namespace framework_library
         {
             //declare variables
             string query = string.Empty;
-            string table = _tblPrefix + interaction.interType.Name.Remove(0, 1); ;
+            string table = _tblPrefix + interaction.interType.Name.Remove(0, 1);
 
             try
             {
@@ -704,26 +704,22 @@ namespace framework_library
             #region save methods
             public static bool AddRecord(ref SqlCommand command)
             {
-                bool returnValue = false;
-
                 //open the command
                 if (command.Connection.State == ConnectionState.Closed) command.Connection.Open();
 
                 command.ExecuteNonQuery();
 
-                return returnValue = true;
+                return true;
             }
 
             public static bool UpdateRecord(ref SqlCommand command)
             {
-                bool returnValue = false;
-
                 //open the command
                 if (command.Connection.State == ConnectionState.Closed) command.Connection.Open();
 
                 command.ExecuteNonQuery();
 
-                return returnValue = true;
+                return true;
             }
 
             public static void ConvertDataSetToSql(ref SqlCommand command, DataSet Data, string TableName)
@@ -749,8 +745,7 @@ namespace framework_library
                             string paramName = "@p" + paramIndex++;
                             if (dc.ColumnName == "CODE")
                             {
-                                string _s = string.Empty;
-                                _s = row[dc].ToString();
+                                string _s = row[dc].ToString();
                                 if (_s.Length == 1)
                                 {
                                     _s = "000" + _s;
@@ -798,14 +793,12 @@ namespace framework_library
             #region remove methods
             public static bool Delete(ref SqlCommand command)
             {
-                bool returnValue = false;
-
                 //open the command
                 if (command.Connection.State == ConnectionState.Closed) command.Connection.Open();
 
                 command.ExecuteNonQuery();
 
-                return returnValue = true;
+                return true;
             }
 
             public static bool ClearTable(ref SqlCommand command, string tableName)

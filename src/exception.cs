@@ -48,7 +48,7 @@ namespace framework_library
                 if (sendMail)
                     EmailException(className, functionName, exception.StackTrace, exception.Message, userID);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // ignore our exception if this happens
             }
