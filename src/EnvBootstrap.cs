@@ -24,14 +24,14 @@ namespace framework_library
             if (_loaded)
                 return;
 
-            var candidatePaths = ResolveEnvFilePath(siteRootPath);
-            if (string.IsNullOrEmpty(candidatePaths))
+            var envFilePath = ResolveEnvFilePath(siteRootPath);
+            if (string.IsNullOrEmpty(envFilePath))
             {
                 Debug.WriteLine("EnvBootstrap: no .env file found.");
                 return;
             }
 
-            LoadFile(candidatePaths);
+            LoadFile(envFilePath);
         }
 
         public static void LoadFile(string envFilePath)

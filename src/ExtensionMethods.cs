@@ -28,8 +28,7 @@ namespace framework_library
 
         public static List<oDynamicParam> ToDynamicParamList(this List<PropertyInfo> objProperties, object src)
         {
-            var propCount = objProperties.Count();
-            var objParams = new List<oDynamicParam>(propCount);
+            var objParams = new List<oDynamicParam>(objProperties.Count);
             foreach (var property in objProperties)
             {
                 var tmpParam = new oDynamicParam();

@@ -69,7 +69,7 @@ namespace framework_library
                         foreach (string receiver in recipientArray)
                         {
                             MailAddress cc = new MailAddress(receiver);
-                            mailMessage.CC.Add(receiver);
+                            mailMessage.CC.Add(cc);
                         }
                     }
                     else
@@ -90,7 +90,7 @@ namespace framework_library
                         foreach (string receiver in recipientArray)
                         {
                             MailAddress bcc = new MailAddress(receiver);
-                            mailMessage.Bcc.Add(receiver);
+                            mailMessage.Bcc.Add(bcc);
                         }
                     }
                     else
@@ -150,9 +150,7 @@ namespace framework_library
         public static bool SendSMSMessage(oSMS sms)
         {
             bool success = false;
-            bool sendingActive = false;
-
-            sendingActive = bool.Parse(ConfigurationManager.AppSettings["SendingActive"]);
+            bool sendingActive = bool.Parse(ConfigurationManager.AppSettings["SendingActive"]);
 
             // Web service card authentication
             string gatewayUser = ConfigurationManager.AppSettings["GatewayUser"];

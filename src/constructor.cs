@@ -117,7 +117,6 @@ namespace framework_library
         {
             ArrayList oTables = new ArrayList();
 
-            string sqlQuery = string.Empty;
             DataSet dataSet = new DataSet();
 
             SqlConnection connection = dataTier.ReturnMethods.Connection("conn");
