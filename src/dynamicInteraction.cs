@@ -1,6 +1,4 @@
 using static framework_library.dataTier;
-using CommandMethods = framework_library.dataTier.CommandMethods;
-using ReturnMethods = framework_library.dataTier.ReturnMethods;
 using System;
 using System.Collections.Generic;
 using System.Linq;
